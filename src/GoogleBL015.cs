@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using Google.Contacts;
@@ -64,6 +66,14 @@ internal sealed class ContactGroupLoader
             }
         }
     }
+
+    /// <summary>
+    /// Groups by their atom id, which is what a contact's groupMembershipInfo href holds.
+    /// </summary>
+    public Dictionary<string, KeyValuePair<string, DateTime>> GetHrefGroups()
+    {
+        return this.groupsById;
+    }
 }
 
 internal sealed class CipherKeys
@@ -77,6 +87,31 @@ internal sealed class CipherKeys
 
     // Placeholder: supply the real key bytes.
     private static byte[] key2 = new byte[16];
+
+    /// <summary>
+    /// Encrypts a stored password: AES with key1 as the key and key2 as the IV, text as UTF-8.
+    /// </summary>
+    public static byte[] s(string text)
+    {
+        using (Aes aes = Aes.Create())
+        using (ICryptoTransform encryptor = aes.CreateEncryptor(key1, key2))
+        {
+            byte[] plain = Encoding.UTF8.GetBytes(text);
+            return encryptor.TransformFinalBlock(plain, 0, plain.Length);
+        }
+    }
+
+    /// <summary>
+    /// Decrypts what s(string) wrote.
+    /// </summary>
+    public static string s(byte[] data)
+    {
+        using (Aes aes = Aes.Create())
+        using (ICryptoTransform decryptor = aes.CreateDecryptor(key1, key2))
+        {
+            return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 0, data.Length));
+        }
+    }
 }
 
 internal static class StringTable
@@ -92,6 +127,23 @@ internal static class StringTable
     private static bool initialized;
 
     private static byte[] data;
+
+    // The table's data is not part of this source, so a string stands as its id alone.
+    public static string ag(int id)
+    {
+        return "#" + id;
+    }
+}
+
+namespace Google.GData.Client
+{
+    /// <summary>
+    /// Google's accounts endpoint, which the captcha URL of a ClientLogin reply is relative to.
+    /// </summary>
+    internal static class GlobalAuthenticationSettings
+    {
+        public static readonly Uri GAuthDefaultGoogleAccountsUrl = new Uri(GoogleAuthentication.UriHandler);
+    }
 }
 
 namespace IxleVio

@@ -981,6 +981,7 @@ namespace IxleVio {
 			_disableBalloonOnNetworkErrors = prevSettings._disableBalloonOnNetworkErrors;
 			_disableBalloonOnNotesUnavailable = prevSettings._disableBalloonOnNotesUnavailable;
 			_allowSeveralInstances = prevSettings._allowSeveralInstances;
+			_isPortable = prevSettings._isPortable;
 			_syncLnParticipants = prevSettings._syncLnParticipants;
 			_syncLnSubject = prevSettings._syncLnSubject;
 			_syncLnBody = prevSettings._syncLnBody;
