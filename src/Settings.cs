@@ -1052,10 +1052,10 @@ namespace IxleVio {
 					if (fileAppender != null) {
 						var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 						// An appender whose current file name contains "service" gets
-						// SettingsServices.xml and every other appender gets Settings.xml, so in
+						// SettingsServices.log and every other appender gets Settings.log, so in
 						// portable mode log output goes to files with these names in the settings
-						// folder.
-						dir = Path.Combine(dir, fileAppender.File.Contains("service") ? "SettingsServices.xml" : "Settings.xml");
+						// folder, beside Settings.xml.
+						dir = Path.Combine(dir, fileAppender.File.Contains("service") ? "SettingsServices.log" : "Settings.log");
 						fileAppender.File = dir;
 						fileAppender.ActivateOptions();
 					}
@@ -1208,9 +1208,9 @@ namespace IxleVio {
 		/// </summary>
 		public void Save() {
 			try {
-				// FileMode.Create truncates the existing file before serialization starts, so a
-				// serialization failure below leaves an empty or partial file on disk.
-				Stream stream = new FileStream(_settingsFilepath, FileMode.Create);
+				// Serialization goes to memory first, and only a complete result replaces the file,
+				// so a serialization failure below leaves the file on disk as it was.
+				MemoryStream stream = new MemoryStream();
 				try {
 					// Not new anymore
 					_isNew = false;
@@ -1229,12 +1229,13 @@ namespace IxleVio {
 					// The cached _activationCode is not written to the file because its property
 					// is marked XmlIgnore.
 					serializer.Serialize(stream, this);
+					File.WriteAllBytes(_settingsFilepath, stream.ToArray());
 					_log.Info("Saved settings to file");
+				} catch (UnauthorizedAccessException uae) {
+					throw;
 				} catch (Exception e) {
 					_log.Warn("Failed serializing settings", e);
 				} finally {
-					// Closing in finally releases the handle even when serialization fails, so the
-					// next Save can open the file again.
 					stream.Close();
 				}
 			} catch (UnauthorizedAccessException uae) {

@@ -1,6 +1,11 @@
 using System;
 using System.IO;
 using System.Net;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Layout;
+using log4net.Repository;
 using Xunit;
 
 namespace IxleVio.Tests {
@@ -41,13 +46,23 @@ namespace IxleVio.Tests {
                 Assert.Equal("google-secret", copy.GooglePasswd);
                 Assert.Equal("lotus-secret", copy.LotusPasswd);
                 Assert.Equal("proxy-secret", copy.Proxy.ProxyPassword);
+
+                // A save that fails while serializing leaves the saved file as it was.
+                loaded.GoogleUser = "bob@example.com";
+                loaded.Proxy.ProxyPassword = null;
+                loaded.Save();
+                Assert.Equal("ann@example.com", new Settings(false).GoogleUser);
             }
         }
 
         [Fact]
         public void SettingsNextToTheAssemblyArePortableAndSoIsTheCopy() {
             string portablePath = Path.Combine(Path.GetDirectoryName(typeof(Settings).Assembly.Location), "Settings.xml");
-            using (new TempConfig()) {
+            ILoggerRepository repository = LogManager.GetRepository(typeof(Settings).Assembly);
+            using (var config = new TempConfig()) {
+                FileAppender appender = new FileAppender { File = Path.Combine(config.Folder, "app.log"), Layout = new PatternLayout("%message%newline") };
+                appender.ActivateOptions();
+                BasicConfigurator.Configure(repository, appender);
                 try {
                     File.WriteAllText(portablePath, "<Settings><GoogleUser>ann@example.com</GoogleUser>"
                         + "<AllowSeveralInstances>true</AllowSeveralInstances></Settings>");
@@ -58,6 +73,9 @@ namespace IxleVio.Tests {
                     Assert.True(settings.AllowSeveralInstances);
                     Assert.True(new Settings(settings).AllowSeveralInstances);
                 } finally {
+                    string logPath = appender.File;
+                    repository.ResetConfiguration();
+                    File.Delete(logPath);
                     File.Delete(portablePath);
                 }
             }
