@@ -436,6 +436,7 @@ namespace IxleVio
                         proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
                         return proxy;
                     case ProxyTypes.Normal:
+                    case ProxyTypes.NTLM:
                         // The second constructor argument, true, makes the proxy bypass local
                         // addresses.
                         System.Net.WebProxy proxy1 = new System.Net.WebProxy(StringTable.ag(1652148850) + this.ProxyServer + StringTable.ag(1652148800) + this.ProxyPort.ToString(), true);
