@@ -468,9 +468,9 @@ namespace IxleVio
             WebResponse response = null;
             try {
                 request.ContentLength = bytes.Length;
-                Stream rs = request.GetRequestStream();
-                rs.Write(bytes, 0, bytes.Length);
-                rs.Close();
+                using (Stream rs = request.GetRequestStream()) {
+                    rs.Write(bytes, 0, bytes.Length);
+                }
                 response = request.GetResponse();
             } catch (WebException e) {
                 // TranslateAuthError either throws itself for network and unrecognised errors or
@@ -484,10 +484,14 @@ namespace IxleVio
                 if (!hresp.ContentType.StartsWith("text/plain")) {
                     throw new Google.GData.Client.GDataRequestException("Unexpected reply content type: " + hresp.ContentType, hresp);
                 }
-                Google.GData.Client.TokenCollection token = Google.GData.Client.Utilities.ParseStreamInTokenCollection(hresp.GetResponseStream());
+                // The body is read once and kept, so that a reply without Auth can be parsed again
+                // for its Error token.
+                string body = new StreamReader(hresp.GetResponseStream()).ReadToEnd();
+                Google.GData.Client.TokenCollection token = Google.GData.Client.Utilities.ParseStreamInTokenCollection(new MemoryStream(Encoding.UTF8.GetBytes(body)));
                 result = Google.GData.Client.Utilities.FindToken(token, "Auth");
                 if (result == null) {
-                    throw Restorer.TranslateAuthError(null, 0, hresp.GetResponseStream().ToString());
+                    response.Close();
+                    throw Restorer.TranslateAuthError(null, 0, body);
                 }
                 // Checked after parsing the token, so a non-200 reply that still carried Auth
                 // would fail here.
