@@ -91,7 +91,7 @@ internal sealed class CipherKeys
     /// <summary>
     /// Encrypts a stored password: AES with key1 as the key and key2 as the IV, text as UTF-8.
     /// </summary>
-    public static byte[] s(string text)
+    public static byte[] Encrypt(string text)
     {
         using (Aes aes = Aes.Create())
         using (ICryptoTransform encryptor = aes.CreateEncryptor(key1, key2))
@@ -102,9 +102,9 @@ internal sealed class CipherKeys
     }
 
     /// <summary>
-    /// Decrypts what s(string) wrote.
+    /// Decrypts what Encrypt wrote.
     /// </summary>
-    public static string s(byte[] data)
+    public static string Decrypt(byte[] data)
     {
         using (Aes aes = Aes.Create())
         using (ICryptoTransform decryptor = aes.CreateDecryptor(key1, key2))
@@ -380,14 +380,14 @@ namespace IxleVio
         {
             set
             {
-                // Converts the serialized bytes through CipherKeys.s into the in-memory password;
-                // the getter runs the same method in the other direction, so this property is the
-                // only form that XML serialization writes.
-                _proxyPassword = CipherKeys.s(value);
+                // Converts the serialized bytes through CipherKeys.Decrypt into the in-memory
+                // password; the getter runs CipherKeys.Encrypt in the other direction, so this
+                // property is the only form that XML serialization writes.
+                _proxyPassword = CipherKeys.Decrypt(value);
                 this.webProxy = null;
             }
             get
-            { return CipherKeys.s(_proxyPassword); }
+            { return CipherKeys.Encrypt(_proxyPassword); }
         }
 
         /// <summary>

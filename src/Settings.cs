@@ -1084,13 +1084,13 @@ namespace IxleVio {
 						// field of this instance is not copied, and Save regenerates it from the
 						// plain value.
 						if (settings._lotusPasswdEncrypted != null) {
-							_lotusPasswdNotEncrypted = CipherKeys.s(settings._lotusPasswdEncrypted);
+							_lotusPasswdNotEncrypted = CipherKeys.Decrypt(settings._lotusPasswdEncrypted);
 						}
 						_lotusIdFile = settings._lotusIdFile;
 						_lotusDatabase = settings._lotusDatabase;
 						_googleUser = settings._googleUser;
 						if (settings._googlePasswdEncrypted != null) {
-							_googlePasswdNotEncrypted = CipherKeys.s(settings._googlePasswdEncrypted);
+							_googlePasswdNotEncrypted = CipherKeys.Decrypt(settings._googlePasswdEncrypted);
 						}
 						_autoSync = settings._autoSync;
 						_autoSyncInterval = settings._autoSyncInterval;
@@ -1221,8 +1221,8 @@ namespace IxleVio {
 						_googlePasswdNotEncrypted = string.Empty;
 					// The encrypted byte arrays are the only form of the passwords that is written
 					// out, because the plain-text properties carry XmlIgnore.
-					_lotusPasswdEncrypted = CipherKeys.s(_lotusPasswdNotEncrypted);
-					_googlePasswdEncrypted = CipherKeys.s(_googlePasswdNotEncrypted);
+					_lotusPasswdEncrypted = CipherKeys.Encrypt(_lotusPasswdNotEncrypted);
+					_googlePasswdEncrypted = CipherKeys.Encrypt(_googlePasswdNotEncrypted);
 					// Kickoff serializing
 					XmlSerializer serializer =
 						new XmlSerializer(typeof (Settings));
