@@ -42,7 +42,7 @@ internal sealed class ContactGroupLoader
             {
                 title = group.Title;
             }
-            else if (group.SystemGroup != StringTable.ag(1652149224))
+            else if (group.SystemGroup != StringTable.GetString(1652149224))
             {
                 title = group.SystemGroup;
             }
@@ -129,7 +129,7 @@ internal static class StringTable
     private static byte[] data;
 
     // The table's data is not part of this source, so a string stands as its id alone.
-    public static string ag(int id)
+    public static string GetString(int id)
     {
         return "#" + id;
     }
@@ -252,12 +252,12 @@ namespace IxleVio
         /// Message comes from the string table, with an empty help link.
         /// </summary>
         public NoNetworkException()
-            : base(StringTable.ag(1652148878), string.Empty)
+            : base(StringTable.GetString(1652148878), string.Empty)
         {
         }
 
         public NoNetworkException(Exception e)
-            : base(StringTable.ag(1652148878), string.Empty, e)
+            : base(StringTable.GetString(1652148878), string.Empty, e)
         {
         }
     }
@@ -266,12 +266,12 @@ namespace IxleVio
     {
 
         public ProxyAuthException()
-            : base(StringTable.ag(1652148880), string.Empty)
+            : base(StringTable.GetString(1652148880), string.Empty)
         {
         }
 
         public ProxyAuthException(Exception e)
-            : base(StringTable.ag(1652148880), string.Empty, e)
+            : base(StringTable.GetString(1652148880), string.Empty, e)
         {
         }
     }
@@ -439,14 +439,14 @@ namespace IxleVio
                     case ProxyTypes.NTLM:
                         // The second constructor argument, true, makes the proxy bypass local
                         // addresses.
-                        System.Net.WebProxy proxy1 = new System.Net.WebProxy(StringTable.ag(1652148850) + this.ProxyServer + StringTable.ag(1652148800) + this.ProxyPort.ToString(), true);
+                        System.Net.WebProxy proxy1 = new System.Net.WebProxy(StringTable.GetString(1652148850) + this.ProxyServer + StringTable.GetString(1652148800) + this.ProxyPort.ToString(), true);
 
                         if (this.ProxyUseAuth)
                         {
                            // A user name containing a separator is split at the first backslash
                            // into domain and user; for example "CORP\\jsmith" gives domain "CORP"
                            // and user "jsmith".
-                           if (!this.ProxyUser.Contains(StringTable.ag(1652148824)))
+                           if (!this.ProxyUser.Contains(StringTable.GetString(1652148824)))
                                 proxy1.Credentials = new NetworkCredential(this.ProxyUser, this.ProxyPassword);
                             else
                                 proxy1.Credentials = new NetworkCredential(this.ProxyUser.Substring(this.ProxyUser.IndexOf('\\') + 1, this.ProxyUser.Length - this.ProxyUser.IndexOf('\\') - 1), this.ProxyPassword, this.ProxyUser.Substring(0, this.ProxyUser.IndexOf('\\')));
