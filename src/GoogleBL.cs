@@ -414,7 +414,7 @@ namespace IxleVio
             get
             {
                 // Returns a cached proxy when one exists, though no branch below stores the proxy
-                // it builds, so in the shown code each read creates a new instance.
+                // it builds, so each read creates a new instance.
                 if (this.webProxy != null)
                 {
                     return this.webProxy;

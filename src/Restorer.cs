@@ -57,8 +57,7 @@ namespace IxleVio
         static List<Google.Contacts.Contact> InitGoogleContacts(out Dictionary<Google.Contacts.Contact, string> gPathContacs, out Dictionary<string, Google.Contacts.Contact> gcontactsPath) {
             string contPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Bradebex\\AldeMex\\storage_contacts");
             List<string> paths = GetBackupsPaths(contPath);
-            List<Google.Contacts.Contact> contacts = InitGoogleContacts(paths, out gPathContacs, out gcontactsPath);
-            return contacts;
+            return InitGoogleContacts(paths, out gPathContacs, out gcontactsPath);
         }
 
         /// <summary>
@@ -97,7 +96,7 @@ namespace IxleVio
                     }
                 }                
             }
-            return (newEntry);
+            return newEntry;
         }
 
         /// <summary>
@@ -158,16 +157,16 @@ namespace IxleVio
 
         static void SetName(Google.Contacts.Contact contact, XmlNode node) {
             if (node == null) return;
-            foreach (var n in node.ChildNodes) {
-                switch (((XmlNode)n).Name) {
+            foreach (XmlNode n in node.ChildNodes) {
+                switch (n.Name) {
                     case "gd:fullName":
-                        contact.Name.FullName = ((XmlNode)n).InnerText;
+                        contact.Name.FullName = n.InnerText;
                         break;
                     case "gd:givenName":
-                        contact.Name.GivenName = ((XmlNode)n).InnerText;
+                        contact.Name.GivenName = n.InnerText;
                         break;
                     case "gd:familyName":
-                        contact.Name.FamilyName = ((XmlNode)n).InnerText;
+                        contact.Name.FamilyName = n.InnerText;
                         break;
                 }
             }            
